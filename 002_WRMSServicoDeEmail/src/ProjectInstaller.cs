@@ -1,0 +1,47 @@
+using System.Configuration.Install;
+using System.ComponentModel;
+
+namespace WRMSServicoDeEmail
+{
+    /// <summary>
+    /// Found by installutil through RunInstaller(true). Registers the service as
+    /// "WRMSServicoDeEmail", the name Service1 uses to stop itself.
+    /// </summary>
+    [RunInstaller(true)]
+    public class ProjectInstaller : Installer
+    {
+        private System.ComponentModel.IContainer components;
+        private System.ServiceProcess.ServiceProcessInstaller serviceProcessInstaller1;
+        private System.ServiceProcess.ServiceInstaller serviceInstaller1;
+
+        public ProjectInstaller()
+        {
+            InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.serviceProcessInstaller1 = new System.ServiceProcess.ServiceProcessInstaller();
+            this.serviceInstaller1 = new System.ServiceProcess.ServiceInstaller();
+            // serviceProcessInstaller1
+            this.serviceProcessInstaller1.Account = System.ServiceProcess.ServiceAccount.LocalSystem;
+            this.serviceProcessInstaller1.Password = null;
+            this.serviceProcessInstaller1.Username = null;
+            // serviceInstaller1
+            this.serviceInstaller1.Description = "WRMS Serviço de Email";
+            this.serviceInstaller1.DisplayName = "WRMS Serviço de Email";
+            this.serviceInstaller1.ServiceName = "WRMSServicoDeEmail";
+            // ProjectInstaller
+            this.Installers.AddRange(new System.Configuration.Install.Installer[] { this.serviceProcessInstaller1, this.serviceInstaller1 });
+        }
+    }
+}
