@@ -29,8 +29,9 @@ namespace WRMSServicoDeEmail
         protected override void OnStart(string[] args)
         {
             // OnStart must return promptly to the Service Control Manager, so the endless polling
-            // loop runs on its own thread.
+            // loop runs on its own thread, a background one so that the process ends once the service stops.
             Thread t = new Thread(new ThreadStart(EnviaEmail));
+            t.IsBackground = true;
             t.Start();
         }
 
