@@ -25,9 +25,8 @@ namespace WRMSServicoDeEmail.DAL
             var emails = new List<EmailModel>();
 
             using (var conn = new NpgsqlConnection(_connectionString))
-            using (var cmd = new NpgsqlCommand("SELECT ID, Remetente, NomeDoRemetente, Destinatario, NomeDoDestinatario, Assunto, Mensagem, Anexo FROM Email WHERE NaoEnviado = @naoEnviado ORDER BY ID", conn))
+            using (var cmd = new NpgsqlCommand("SELECT ID, Remetente, NomeDoRemetente, Destinatario, NomeDoDestinatario, Assunto, Mensagem, Anexo FROM Email WHERE NOT NaoEnviado ORDER BY ID", conn))
             {
-                cmd.Parameters.AddWithValue("naoEnviado", false);
                 conn.Open();
 
                 using (var reader = cmd.ExecuteReader())

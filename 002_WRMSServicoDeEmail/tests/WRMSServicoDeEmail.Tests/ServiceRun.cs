@@ -137,10 +137,7 @@ namespace WRMSServicoDeEmail.Tests
         /// <summary>The message in the Maildir whose subject is that one.</summary>
         public static string Mail(string assunto)
         {
-            var dir = Path.Combine(Maildir, "new");
-            return Directory.Exists(dir)
-                ? Directory.GetFiles(dir).Select(File.ReadAllText).FirstOrDefault(m => m.Contains("Subject: " + assunto))
-                : null;
+            return Directory.GetFiles(Path.Combine(Maildir, "new")).Select(File.ReadAllText).FirstOrDefault(m => m.Contains("Subject: " + assunto));
         }
 
         /// <summary>Waits up to 30 s for the condition.</summary>
