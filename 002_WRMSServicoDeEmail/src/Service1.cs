@@ -20,6 +20,8 @@ namespace WRMSServicoDeEmail
     public class Service1 : ServiceBase
     {
         private System.ComponentModel.IContainer components;
+        private readonly ManualResetEvent parar = new ManualResetEvent(false);
+        private Thread t;
 
         public Service1()
         {
@@ -30,13 +32,16 @@ namespace WRMSServicoDeEmail
         {
             // OnStart must return promptly to the Service Control Manager, so the endless polling
             // loop runs on its own thread, a background one so that the process ends once the service stops.
-            Thread t = new Thread(new ThreadStart(EnviaEmail));
+            t = new Thread(new ThreadStart(EnviaEmail));
             t.IsBackground = true;
             t.Start();
         }
 
         protected override void OnStop()
         {
+            // Ends the loop and waits for the pass under way, so nothing is sent once the service reports stopped.
+            parar.Set();
+            t.Join();
         }
 
         public void EnviaEmail()
@@ -46,11 +51,10 @@ namespace WRMSServicoDeEmail
             // one minute between passes. It is read once, so a change needs a restart.
             int periodicidade = Convert.ToInt32(ConfigurationManager.AppSettings.Get("Periodicidade"));
 
-            for (;;)
+            // The wait comes before the first pass, so nothing is sent until one full interval
+            // after start. OnStop ends the wait and the loop.
+            while (!parar.WaitOne(periodicidade))
             {
-                // The wait comes before the first pass, so nothing is sent until one full interval
-                // after start.
-                Thread.Sleep(periodicidade);
                 // Re-read every pass. Once encryption has run the value is "true", so encryption
                 // happens only once. A missing key converts to false.
                 bool flag = Convert.ToBoolean(ConfigurationManager.AppSettings.Get("Criptografado"));
@@ -134,6 +138,8 @@ namespace WRMSServicoDeEmail
         private void EnviaMensagem(int ID, string Remetente, string NomeRemetente, string Destinatario, string NomeDestinatatio, string Assunto, string Mensagem)
         {
             var util = new Util();
+            MailMessage mailMessageVen = null;
+            SmtpClient smtp = null;
 
             try
             {                
@@ -144,14 +150,14 @@ namespace WRMSServicoDeEmail
 
                 MailAddress to = new MailAddress(Destinatario, NomeDestinatatio); // Destinatario
 
-                MailMessage mailMessageVen = new MailMessage(from, to);
+                mailMessageVen = new MailMessage(from, to);
                 mailMessageVen.Subject = Assunto;
                 util.CriarLog(Assunto);
 
                 mailMessageVen.Body = Mensagem;
                 util.CriarLog(Mensagem);
 
-                SmtpClient smtp = new SmtpClient();
+                smtp = new SmtpClient();
                 smtp.Host = ConfigurationManager.AppSettings.Get("Host");
                 util.CriarLog(ConfigurationManager.AppSettings.Get("Host"));
 
@@ -205,6 +211,11 @@ namespace WRMSServicoDeEmail
 
                 util.CriarLog(ex.Message.ToString());                
             }
+            finally
+            {
+                mailMessageVen?.Dispose();
+                smtp?.Dispose();
+            }
         }
 
         /// <summary>
@@ -213,6 +224,8 @@ namespace WRMSServicoDeEmail
         private void EnviaMensagemComAnexos(int ID, string Remetente, string NomeRemetente, string Destinatario, string NomeDestinatatio, string Assunto, string Mensagem, System.Collections.ArrayList anexos)
         {
             var util = new Util();
+            MailMessage mailMessageVen = null;
+            SmtpClient smtp = null;
 
             try
             {
@@ -223,7 +236,7 @@ namespace WRMSServicoDeEmail
 
                 MailAddress to = new MailAddress(Destinatario, NomeDestinatatio); // Destinatario
 
-                MailMessage mailMessageVen = new MailMessage(from, to);
+                mailMessageVen = new MailMessage(from, to);
                 mailMessageVen.Subject = Assunto;
                 util.CriarLog(Assunto);
 
@@ -239,7 +252,7 @@ namespace WRMSServicoDeEmail
                 }
 
 
-                SmtpClient smtp = new SmtpClient();
+                smtp = new SmtpClient();
                 smtp.Host = ConfigurationManager.AppSettings.Get("Host");
                 util.CriarLog(ConfigurationManager.AppSettings.Get("Host"));
 
@@ -284,6 +297,13 @@ namespace WRMSServicoDeEmail
                 emailDAO.UpdateEmailNaoEnviado(ID);
 
                 util.CriarLog(ex.Message.ToString()); 
+            }
+            finally
+            {
+                // Sent or not, the attachments' files and the client's connection are closed.
+                mailMessageVen?.Attachments.Dispose();
+                mailMessageVen?.Dispose();
+                smtp?.Dispose();
             }
         }
 

@@ -44,10 +44,12 @@ namespace WRMSServicoDeEmail.Tests
                 File.WriteAllText(Path.Combine(attachments, "b.txt"), "segundo");
                 var assunto = NewSubject();
                 var id = run.Insert("destino@localhost", assunto, $" {attachments}/a.txt;; ;{attachments}/b.txt ;");
+                var next = run.Insert("destino@localhost", NewSubject());
 
                 run.Start();
 
-                ServiceRun.WaitUntil(() => run.NaoEnviado(id) == null, "row not deleted");
+                ServiceRun.WaitUntil(() => run.NaoEnviado(id) == null && run.NaoEnviado(next) == null, "rows not deleted");
+                Assert.DoesNotContain(attachments, run.OpenFiles());
                 var parts = Regex.Matches(ServiceRun.Mail(assunto), "content-type: application/octet-stream; name=(\\S+)", RegexOptions.IgnoreCase);
                 Assert.Equal(new[] { "a.txt", "b.txt" }, parts.Cast<Match>().Select(m => m.Groups[1].Value));
             }
@@ -73,17 +75,18 @@ namespace WRMSServicoDeEmail.Tests
         }
 
         [Fact]
-        public void KillStopsTheService()
+        public void KillStopsTheServiceOnceThePassUnderWayEnds()
         {
             using (var run = new ServiceRun())
             {
-                var id = run.Insert("destino@localhost", NewSubject());
+                var ids = Enumerable.Range(0, 50).Select(i => run.Insert("destino@localhost", NewSubject())).ToArray();
                 run.Start();
-                ServiceRun.WaitUntil(() => run.NaoEnviado(id) == null, "row not deleted");
+                ServiceRun.WaitUntil(() => run.NaoEnviado(ids[0]) == null, "row not deleted");
 
                 run.Kill();
 
                 ServiceRun.WaitUntil(() => !run.Running, "service still running after kill");
+                Assert.All(ids, id => Assert.Null(run.NaoEnviado(id)));
             }
         }
 

@@ -129,6 +129,15 @@ namespace WRMSServicoDeEmail.Tests
             return config.SelectSingleNode($"/configuration/appSettings/add[@key='{key}']")?.Attributes["value"].Value;
         }
 
+        /// <summary>The files that the service holds open, as ls -l lists them.</summary>
+        public string OpenFiles()
+        {
+            using (var ls = Process.Start(new ProcessStartInfo("ls", $"-l /proc/{Pid}/fd") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                return ls.StandardOutput.ReadToEnd();
+            }
+        }
+
         public void Kill()
         {
             Process.Start("kill", Pid.ToString()).WaitForExit();
