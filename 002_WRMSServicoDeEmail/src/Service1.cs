@@ -30,7 +30,7 @@ namespace WRMSServicoDeEmail
 
         protected override void OnStart(string[] args)
         {
-            // OnStart must return promptly to the Service Control Manager, so the endless polling
+            // OnStart must return promptly to the Service Control Manager, so the polling
             // loop runs on its own thread, a background one so that the process ends once the service stops.
             t = new Thread(new ThreadStart(EnviaEmail));
             t.IsBackground = true;
