@@ -5,9 +5,9 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 
-dotnet build 001_VALRELINRMSEncyptor/examples/EncryptorExample
-dotnet test 001_VALRELINRMSEncyptor/tests/VALRELIN.RMS.Encyptor.Tests
-dotnet build 002_WRMSServicoDeEmail/tests/WRMSServicoDeEmail.Tests
+dotnet build VALRELIN.RMS.Encyptor/examples/EncryptorExample
+dotnet test VALRELIN.RMS.Encyptor/tests/VALRELIN.RMS.Encyptor.Tests
+dotnet build WRMSServicoDeEmail/tests/WRMSServicoDeEmail.Tests
 
 pg_bin=$(ls -d /usr/lib/postgresql/*/bin | tail -n 1)
 work=$(mktemp -d)
@@ -22,4 +22,4 @@ trap 'kill $smtp; su postgres -c "$pg_bin/pg_ctl -D $work/pg -m fast stop" > /de
 until (echo > "/dev/tcp/127.0.0.1/$smtp_port") 2> /dev/null; do kill -0 $smtp; sleep 0.2; done
 
 WRMS_TEST_PG="Host=127.0.0.1;Port=$pg_port;Username=postgres" WRMS_TEST_SMTP_PORT=$smtp_port WRMS_TEST_MAILDIR="$work/mail" \
-  dotnet test --no-build 002_WRMSServicoDeEmail/tests/WRMSServicoDeEmail.Tests
+  dotnet test --no-build WRMSServicoDeEmail/tests/WRMSServicoDeEmail.Tests
