@@ -52,8 +52,8 @@ namespace VALRELIN.RMS.Encyptor.Database
         {
             try
             {
-                var _fileName = @"\dbConnInfo.tcrpt";
-                byte[] inputByteArray = File.ReadAllBytes(_pathFile + _fileName);
+                var fileName = @"\dbConnInfo.tcrpt";
+                byte[] inputByteArray = File.ReadAllBytes(_pathFile + fileName);
                 
 
                 using (DESCryptoServiceProvider desCrypto = new DESCryptoServiceProvider())

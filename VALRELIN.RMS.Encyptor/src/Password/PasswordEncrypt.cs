@@ -15,11 +15,9 @@ namespace VALRELIN.RMS.Encyptor.Password
         {
             try
             {
-                string passwordProtect = _password;
-
                 byte[] salt = new byte[128 / 8];
                 return Convert.ToBase64String(KeyDerivation.Pbkdf2(
-                    password: passwordProtect,
+                    password: _password,
                     salt: salt,
                     prf: KeyDerivationPrf.HMACSHA1,
                     iterationCount: 10000,
