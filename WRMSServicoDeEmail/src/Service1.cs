@@ -4,7 +4,6 @@ using System.Net.Mail;
 using System.Configuration;
 using System.ServiceProcess;
 using System.Threading;
-using System.Xml;
 using WRMSServicoDeEmail.DAL;
 using WRMSServicoDeEmail.Models;
 using WRMSServicoDeEmail.Services;
@@ -57,8 +56,8 @@ namespace WRMSServicoDeEmail
             {
                 // Re-read every pass. Once encryption has run the value is "true", so encryption
                 // happens only once. A missing key converts to false.
-                bool flag = Convert.ToBoolean(ConfigurationManager.AppSettings.Get("Criptografado"));
-                if (flag == false)
+                bool criptografado = Convert.ToBoolean(ConfigurationManager.AppSettings.Get("Criptografado"));
+                if (criptografado == false)
                 {
                     CriptografaAppSettings();
                 }
@@ -91,7 +90,7 @@ namespace WRMSServicoDeEmail
             catch (Exception ex)
             {
                 var util = new Util();
-                util.CriarLog(ex.Message.ToString());
+                util.CriarLog(ex.Message);
                 util.CriarLog(ex.StackTrace);
 
                 // Stops only while the service reports Running.
@@ -117,9 +116,9 @@ namespace WRMSServicoDeEmail
             {
                 for (int i = 0; i < arrayAnexo.Length; i++)
                 {
-                    if (!string.IsNullOrEmpty(arrayAnexo[i].ToString().Trim()))
+                    if (!string.IsNullOrEmpty(arrayAnexo[i].Trim()))
                     {
-                        Anexos.Add(arrayAnexo[i].ToString().Trim());
+                        Anexos.Add(arrayAnexo[i].Trim());
                     }
                 }
             }
@@ -209,7 +208,7 @@ namespace WRMSServicoDeEmail
                 EmailDAO emailDAO = new EmailDAO(EncryptorManager.DecryptText(ConfigurationManager.AppSettings.Get("ConnectionString")));
                 emailDAO.UpdateEmailNaoEnviado(ID);
 
-                util.CriarLog(ex.Message.ToString());                
+                util.CriarLog(ex.Message);                
             }
             finally
             {
@@ -296,7 +295,7 @@ namespace WRMSServicoDeEmail
                 EmailDAO emailDAO = new EmailDAO(EncryptorManager.DecryptText(ConfigurationManager.AppSettings.Get("ConnectionString")));
                 emailDAO.UpdateEmailNaoEnviado(ID);
 
-                util.CriarLog(ex.Message.ToString()); 
+                util.CriarLog(ex.Message); 
             }
             finally
             {
@@ -329,7 +328,6 @@ namespace WRMSServicoDeEmail
                 Usuario = ConfigurationManager.AppSettings.Get("Usuario");
             }
 
-            XmlDocument data = new XmlDocument();
             try
             {
                 AddUpdateAppSettings("ConnectionString", EncryptorManager.EncryptText(ConnectionString));
@@ -347,7 +345,7 @@ namespace WRMSServicoDeEmail
             }
             catch (Exception ex)
             {
-                util.CriarLog(ex.Message.ToString());
+                util.CriarLog(ex.Message);
 
                 var winSvcCon = new WindowsServiceController("WRMSServicoDeEmail");
 
@@ -383,7 +381,7 @@ namespace WRMSServicoDeEmail
             catch (ConfigurationErrorsException ex)
             {
                 Util util = new Util();
-                util.CriarLog(ex.Message.ToString());
+                util.CriarLog(ex.Message);
 
                 var winSvcCon = new WindowsServiceController("WRMSServicoDeEmail");
 
