@@ -46,7 +46,7 @@ namespace WRMSServicoDeEmail
         public void EnviaEmail()
 
         {
-            // Periodicidade is the pause in milliseconds given to Thread.Sleep, e.g. 60000 waits
+            // Periodicidade is the pause in milliseconds, e.g. 60000 waits
             // one minute between passes. It is read once, so a change needs a restart.
             int periodicidade = Convert.ToInt32(ConfigurationManager.AppSettings.Get("Periodicidade"));
 
